@@ -10,5 +10,7 @@ public enum PackageType
     Installer,
     Firmware,
     Data,
-    Documents
+    Documents,
+    Files,
+    MultiFile
 }

@@ -70,6 +70,7 @@ namespace IotPackages.Dialogs
             CategoryTreeControl.OwnerWindow = this;
             CategoryTreeControl.StatusChanged += CategoryTreeControl_StatusChanged;
             CategoryTreeControl.SyncRequested += CategoryTreeControl_SyncRequested;
+            AddHandler(PackageItemControl.PackageActionRequiredEvent, new PackageActionHandler(PacakgeActionRequired));
 
             // The XAML bindings (Packages, Filter, SelectedCategory, UserInfo) resolve against the
             // window itself.
@@ -372,7 +373,7 @@ namespace IotPackages.Dialogs
                     case PackageType.Application:
                         await ExtractApplicationAsync(SelectedPackage, version);
                         break;
-                    case PackageType.InstallPackage:
+                    case PackageType.Installer:
                         await RunInstallerAsync(SelectedPackage, version);
                         break;
                     default:

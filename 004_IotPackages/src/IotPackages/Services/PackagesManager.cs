@@ -63,7 +63,7 @@ namespace IotPackages.Services
         void ReloadFirmwareList()
         {
             // Relative to the current working directory, not the executable's folder.
-            string folder = Path.GetFullPath("Data\\Firmware");
+            string folder = Path.GetFullPath("Data/Firmware");
             // If the folder is missing the list simply stays empty.
             if (!Directory.Exists(folder)) return;
 
