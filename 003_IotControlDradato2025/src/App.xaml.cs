@@ -92,6 +92,7 @@ public partial class App : Application
 		// back on close.
 		services.AddSingleton(s => IotControlSettings.Load());
 		services.AddSingleton<UsbMonitor>();
+		services.AddSingleton<UiModels.Logging.UiLogManager>();
 	}
 
 	protected override void OnExit(ExitEventArgs e)

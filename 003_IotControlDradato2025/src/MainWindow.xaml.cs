@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Selvaria.Logging.Extensions;
 using IotControlDradato2025.Services;
 using Iot.Common;
 using Iot.Common.Interface;
@@ -25,6 +24,7 @@ namespace IotControlDradato2025;
 public partial class MainWindow : MetroWindow
 {
 	public SafeCollection<DeviceUiModel> Devices { get; set; } = new SafeCollection<DeviceUiModel>();
+	public UiModels.Logging.UiLogManager LogManager => ((App)Application.Current).ServiceProvider.GetRequiredService<UiModels.Logging.UiLogManager>();
 
 	private readonly ILoggerProvider logProvider;               //the one and only log provider
 	private readonly IServiceProvider services;                 //the one and only service provider

@@ -4,41 +4,27 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace IotControl.Tests;
 
-[CollectionDefinition("CurrentDirectory", DisableParallelization = true)]
-public class CurrentDirectoryCollection;
-
 [Collection("CurrentDirectory")]
-public class FirmwarePackageTests : IDisposable
+public class FirmwarePackageTests : TempCurrentDirectory
 {
-    private readonly string previous = Directory.GetCurrentDirectory();
-    private readonly string folder = Directory.CreateTempSubdirectory("iotfw-").FullName;
-
-    public FirmwarePackageTests() => Directory.SetCurrentDirectory(folder);
-
-    public void Dispose()
-    {
-        Directory.SetCurrentDirectory(previous);
-        Directory.Delete(folder, true);
-    }
-
     [Fact]
     public void SavedPackageReadsBackAndIsListedWhileABrokenZipIsSkipped()
     {
-        File.WriteAllBytes(Path.Combine(folder, "app.bin"), [1, 2, 3]);
-        File.WriteAllBytes(Path.Combine(folder, "boot.bin"), [4, 5]);
+        File.WriteAllBytes(Path.Combine(Folder, "app.bin"), [1, 2, 3]);
+        File.WriteAllBytes(Path.Combine(Folder, "boot.bin"), [4, 5]);
         using (var model = new UiFirmwareModel(new FirmwareDefinition()))
         {
             model.Title = "Sensor";
             model.Version = "1.2";
             model.Description = "Test build";
-            model.Firmware.Filename = Path.Combine(folder, "app.bin");
-            model.Bootloader.Filename = Path.Combine(folder, "boot.bin");
+            model.Firmware.Filename = Path.Combine(Folder, "app.bin");
+            model.Bootloader.Filename = Path.Combine(Folder, "boot.bin");
             model.AssignPartitionLayout(UiFirmwareModel.PartitionLayouts.AgPartitions);
             Assert.True(model.SaveCompressed());
         }
-        File.WriteAllText(Path.Combine(folder, "Data", "Firmware", "broken.zip"), "not a zip");
+        File.WriteAllText(Path.Combine(Folder, "Data", "Firmware", "broken.zip"), "not a zip");
 
-        using var read = new FirmwareDefinition(Path.Combine(folder, "Data", "Firmware", "Sensor 1.2.zip"));
+        using var read = new FirmwareDefinition(Path.Combine(Folder, "Data", "Firmware", "Sensor 1.2.zip"));
         Assert.Equal("Test build", read.Definition.Description);
         Assert.Equal("app.bin", read.Definition.Firmware.Filename);
         Assert.Equal(3211264, read.Definition.Storage.Offest);

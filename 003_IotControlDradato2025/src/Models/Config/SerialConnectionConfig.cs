@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Iot.Common.Helpers;
 
 namespace IotControlDradato2025.Models.Config;
 
