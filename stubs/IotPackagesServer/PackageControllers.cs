@@ -1,10 +1,10 @@
 // Stand-in for the package server's routes, exactly as IotPackagesApiClient calls them. Reading
 // needs a signed-in user; every change needs the admin role.
-using System.Security.Claims;
 using IotPackagesCommon;
 using IotPackagesCommon.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Selvaria.Idm.Shared;
 
 namespace IotPackagesServer;
 
@@ -18,9 +18,8 @@ public class CategoriesController(PackageStore store) : ControllerBase
     [HttpGet("tree")]
     public IActionResult GetTree()
     {
-        var roles = User.Claims.Where(c => c.Type == ClaimTypes.Role).Select(c => c.Value).ToList();
         lock (store.Sync)
-            return Ok(store.Tree(null).SecurityFilter(roles, User.Identity?.Name));
+            return Ok(store.Tree(null).SecurityFilter(this.GetRoles(), this.GetUserName(false)));
     }
 
     [HttpGet("{id}/packages")]
