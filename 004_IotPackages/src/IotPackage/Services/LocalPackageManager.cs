@@ -119,18 +119,7 @@ namespace IotPackage.Services
 
         public bool DeleteLocalPackageVersion(long packageId, long versionId)
         {
-            var version = GetPackageVersion(packageId, versionId);
-            if (version == null || string.IsNullOrEmpty(version.LocalFileName)) return false;
-            try
-            {
-                File.Delete(version.LocalFileName);
-            }
-            catch (Exception ex)
-            {
-                logger.LogError(ex, "Failed to delete {File}", version.LocalFileName);
-                return false;
-            }
-            version.LocalFileName = null;
+            if (!DeleteLocalFile(GetPackageVersion(packageId, versionId))) return false;
             SaveLocalData();
             return true;
         }
@@ -143,7 +132,7 @@ namespace IotPackage.Services
         {
             if (!await client.DeletePackageVersionAsync(versionId)) return false;
 
-            DeleteLocalPackageVersion(packageId, versionId);
+            DeleteLocalFile(GetPackageVersion(packageId, versionId));
             var package = Local.Packages.FirstOrDefault(p => p.Id == packageId);
             if (package != null)
             {
@@ -170,6 +159,22 @@ namespace IotPackage.Services
             var path = Path.GetFullPath(config.LocalDataFile);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, JsonSerializer.Serialize(Local));
+        }
+
+        private bool DeleteLocalFile(ApiPackageVersion? version)
+        {
+            if (version == null || string.IsNullOrEmpty(version.LocalFileName)) return false;
+            try
+            {
+                File.Delete(version.LocalFileName);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Failed to delete {File}", version.LocalFileName);
+                return false;
+            }
+            version.LocalFileName = null;
+            return true;
         }
 
         private LocalPackageData LoadLocalData()
