@@ -42,7 +42,7 @@ public class LocalPackageManagerTests(ServerFixture server) : IClassFixture<Serv
         var local = Connect(new UserInfo()).Manager.GetPackageVersion(package.Id, version.Id)!.LocalFileName;
         Assert.Equal([9, 8, 7], File.ReadAllBytes(local!));
 
-        Assert.True(await manager.ChangePackageType(package.Id, PackageType.Files));
+        Assert.True(await client.ChangePackageTypeAsync(new ApiChangePackageType { PackageId = package.Id, NewPackageType = PackageType.Files }));
         Assert.True(await manager.SynchronizeCategoriesAsync(CancellationToken.None));
         Assert.Equal(PackageType.Files, Assert.Single(manager.Local.Packages).PackageType);
 

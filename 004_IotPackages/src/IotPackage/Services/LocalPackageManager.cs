@@ -143,17 +143,6 @@ namespace IotPackage.Services
             return true;
         }
 
-        public async Task<bool> ChangePackageType(long packageId, PackageType newType)
-        {
-            if (!await client.ChangePackageTypeAsync(new ApiChangePackageType { PackageId = packageId, NewPackageType = newType }))
-                return false;
-
-            var package = Local.Packages.FirstOrDefault(p => p.Id == packageId);
-            if (package != null) package.PackageType = newType;
-            SaveLocalData();
-            return true;
-        }
-
         public void SaveLocalData()
         {
             var path = Path.GetFullPath(config.LocalDataFile);

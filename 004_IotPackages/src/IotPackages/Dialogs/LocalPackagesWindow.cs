@@ -828,7 +828,7 @@ namespace IotPackages.Dialogs
                     }
                     if (param is PackageType newType)
                     {
-                        await localManager.ChangePackageType(packageViewModel.Id, newType);
+                        SelectedPackageTypeChanged(packageViewModel, newType);
                     }
                     break;
                 case PackageControlActionType.Download:
