@@ -11,13 +11,15 @@ namespace IotControl.Tests;
 
 public class LoggingTests
 {
-    [Fact]
-    public async Task RegisteredLoggerWritesFilteredEntriesToDatedFileAndRaisesOnLog()
+    [Theory]
+    [InlineData("")]
+    [InlineData("{ts}")]
+    public async Task RegisteredLoggerWritesFilteredEntriesToDatedFileAndRaisesOnLog(string subFolder)
     {
         var folder = Path.Combine(Path.GetTempPath(), "aglog-" + Guid.NewGuid());
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["AgLog:FolderPath"] = folder,
+            ["AgLog:FolderPath"] = Path.Combine(folder, subFolder),
             ["AgLog:FileNameTemplate"] = "test_{ts}.log",
             ["AgLog:Filters:0:Name"] = "Noisy",
             ["AgLog:Filters:0:Level"] = "Warning",
@@ -39,7 +41,7 @@ public class LoggingTests
             await Task.Delay(50);
         await writerService.StopAsync(CancellationToken.None);
 
-        var text = File.ReadAllText(Path.Combine(folder, $"test_{DateTime.Now:yyyyMMdd}.log"));
+        var text = File.ReadAllText(Path.Combine(folder, subFolder.Replace("{ts}", $"{DateTime.Now:yyyyMMdd}"), $"test_{DateTime.Now:yyyyMMdd}.log"));
         Assert.Contains("noisy warning", text);
         Assert.Contains("\tApp\tInformation\tapp info", text);
         Assert.DoesNotContain("noisy info", text);
@@ -87,6 +89,10 @@ public class LoggingTests
         Assert.Equal(1000, relative.BatchTimeoutMilliseconds);
         Assert.Contains(relative.Filters, f => f.Name == "Default" && f.Level == "Trace");
         Directory.Delete(relative.FolderPath);
+
+        var dot = new LogOptions { FolderPath = "." };
+        dot.VerifyData();
+        Assert.Equal(AppContext.BaseDirectory, dot.FolderPath);
 
         var machine = new LogOptions { FolderPath = Path.Combine(Path.GetTempPath(), name, "{machine}"), BatchSize = 7, BatchTimeoutMilliseconds = 300 };
         machine.VerifyData();

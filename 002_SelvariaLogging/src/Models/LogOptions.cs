@@ -28,10 +28,10 @@ namespace Selvaria.Logging.Models
             else
             {
                 // A path starting with "." has its first two characters dropped, assuming a prefix
-                // like ".\" or "./"; ".." is not handled as a parent.
+                // like ".\" or "./" ("." alone is the base folder); ".." is not handled as a parent.
                 if (FolderPath.StartsWith("."))
                 {
-                    FolderPath = Path.Combine(baseFolder, FolderPath.Substring(2));
+                    FolderPath = Path.Combine(baseFolder, FolderPath.Substring(Math.Min(2, FolderPath.Length)));
                 }
 
                 FolderPath = FolderPath.Replace("{machine}", Environment.MachineName);

@@ -185,6 +185,9 @@ namespace Selvaria.Logging.Services
                     RaiseLogEvent(item);
                 }
 
+                // The folder may hold macros expanded only now, so it is created here.
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+
                 // Opened and closed per group, appending, with read sharing so others can tail the
                 // file.
                 await using var stream = new FileStream(
@@ -249,7 +252,9 @@ namespace Selvaria.Logging.Services
 
         private async Task ClearOldFilesAsync()
         {
-            if (string.IsNullOrEmpty(Options.FolderPath))
+            // The folder's macros are expanded as for writing; a folder not yet written is skipped.
+            var folder = ReplaceTokens(Options.FolderPath);
+            if (string.IsNullOrEmpty(Options.FolderPath) || !Directory.Exists(folder))
                 return;
             
             await Task.Run(() =>
@@ -261,7 +266,7 @@ namespace Selvaria.Logging.Services
 
                 // Recursive and matches every *.log file under the folder, not only files this
                 // writer created.
-                foreach (var file in Directory.EnumerateFiles(Options.FolderPath, "*.log", SearchOption.AllDirectories))
+                foreach (var file in Directory.EnumerateFiles(folder, "*.log", SearchOption.AllDirectories))
                 {
                     try
                     {
