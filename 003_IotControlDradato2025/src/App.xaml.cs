@@ -99,10 +99,10 @@ public partial class App : Application
 	{
 		// Ensure the LoggerWriterService is stopped gracefully
 		var logService = ServiceProvider?.GetService<LoggerWriterService>();
-		// Stops the log writer before disconnecting devices, so log entries written during
-		// disconnect may not be flushed.
-		logService?.StopAsync(CancellationToken.None).Wait();
+		// Devices are disconnected before the log writer stops, so their disconnect entries are
+		// flushed.
 		ServiceProvider?.GetService<IIotConnectionManager>()?.DisconnectAll();
+		logService?.StopAsync(CancellationToken.None).Wait();
 		base.OnExit(e);
 	}
 }

@@ -26,6 +26,9 @@ public class UsbMonitor : IDisposable
     public UsbMonitor(IServiceProvider services, ILoggerProvider logger, Models.IotControlSettings settings)
     {
         log          = logger.CreateLogger("USBDetect");
+        // Assigned before the watchers start, so an event arriving at once finds the settings.
+        this.services = services;
+        this.settings = settings;
         // The first list is read before the watchers start, so the first attach event has an old
         // list to compare against and can tell which ports are new.
         currentPorts = SerialPortScanner.ListSerialPorts();
@@ -41,11 +44,6 @@ public class UsbMonitor : IDisposable
         watcherDetached = new ManagementEventWatcher(query);
         watcherDetached.EventArrived += DeviceRemovedEvent;
         watcherDetached.Start();
-
-        // These are assigned only after the watchers have started. An event arriving before this
-        // point would see settings as null inside AutoStartDevices.
-        this.services = services;
-        this.settings = settings;
     }
 
     /// <summary>

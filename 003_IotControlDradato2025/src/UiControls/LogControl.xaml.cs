@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 
 namespace IotControlDradato2025.UiControls;
 
@@ -30,6 +31,8 @@ public partial class LogControl : UserControl
     /// </summary>
     private void LogControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
+        // A filter box keeps its own shortcuts, so Ctrl+C there copies its selected text.
+        if (e.OriginalSource is TextBox) return;
         // Ctrl+C: Kopiere ausgewählte Zeilen
         if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control)
         {
@@ -75,11 +78,14 @@ public partial class LogControl : UserControl
     private void DataAssigned(object sender, DependencyPropertyChangedEventArgs e)
     {
         var m = DataContext as UiLogManager;
+        // The previous manager is unsubscribed, so only the current context holds a handler.
+        if (e.OldValue is UiLogManager old)
+        {
+            old.PropertyChanged -= MonitorLogManager;
+        }
         if (m != null)
         {
             headerLevel.Header = m.LevelHeader;
-            // Every context change adds a handler, but only the current context is unsubscribed on
-            // unload. An earlier manager keeps its subscription.
             m.PropertyChanged += MonitorLogManager;
         }
     }
@@ -150,9 +156,9 @@ public partial class LogControl : UserControl
         if (m != null)
         {
             var sb = new StringBuilder();
-            // This copies every entry in Items, which may include rows the active filters hide.
+            // This copies the entries the active filters show, through the view the grid uses.
             // Rows keep the same format as Copy selected.
-            foreach (var item in m.Items)
+            foreach (UiLogItem item in CollectionViewSource.GetDefaultView(m.Items))
             {
                 sb.AppendLine($"{item.TimeStamp} [{item.Level}] <{item.Caller}> {item.Message}");
             }
