@@ -35,5 +35,9 @@ public class FirmwarePackageTests : TempCurrentDirectory
         using var manager = new PackagesManager(NullLogger<PackagesManager>.Instance);
         var listed = Assert.Single(manager.Firmwares);
         Assert.Equal("Sensor", listed.Definition.Title);
+
+        read.Definition.Title = "Sensor/Board";
+        Assert.True(read.Save());
+        Assert.True(File.Exists(Path.Combine(Folder, "Data", "Firmware", "Sensor_Board 1.2.zip")));
     }
 }

@@ -54,7 +54,8 @@ namespace IotPackages.Dialogs
             UploadProgress.LogMessages.CollectionChanged += LogMessages_CollectionChanged;
 
             // The tool check runs off the UI thread so the window can open while it is in
-            // progress. Only the message box is marshalled back to the dispatcher.
+            // progress. Only the message box is marshalled back to the dispatcher. A failure of the
+            // check or the installation is logged.
             Task.Run(async () =>
             {
                 var valid = await ExternalToolsManagment.CheckTools(UploadProgress);
@@ -89,7 +90,7 @@ namespace IotPackages.Dialogs
                         }
                     }
                 }
-            });
+            }).ContinueWith(t => logger.LogError(t.Exception, "Checking or installing the upload tools failed"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public string SelectedPort

@@ -837,6 +837,11 @@ namespace IotPackages.Dialogs
                         SetStatusMessage("Error", "Only logged in users can download packages");
                         return;
                     }
+                    if (packageViewModel.SelectedVersion == null)
+                    {
+                        SetStatusMessage("Warning", "No package version selected to download");
+                        return;
+                    }
                     try
                     {
                         var version = packageViewModel.SelectedVersion;

@@ -166,7 +166,10 @@ namespace IotPackages.Models
             {
                 File.Delete(definitionFilename);
             }
-            definitionFilename = Path.Combine(TempExtractionFolder, Definition.Title + " " + Definition.Version + ".info");
+            // Title and version name both files; characters not allowed in a file name, separators
+            // among them, become "_" so the files stay in their folders.
+            var packageName = string.Join("_", (Definition.Title + " " + Definition.Version).Split(Path.GetInvalidFileNameChars()));
+            definitionFilename = Path.Combine(TempExtractionFolder, packageName + ".info");
             // Paths are reduced to file names before serializing. The JSON then names images
             // relative to the zip root, which is where they sit beside the .info file.
             Definition.RemoveFilePath();
@@ -183,7 +186,7 @@ namespace IotPackages.Models
             // The output path is resolved against the current working directory, not the source
             // zip's folder, and is named from title and version. Saving with a changed title
             // writes a new zip and leaves the old one in place.
-            compressedFilename = Path.Combine(Path.GetFullPath("Data/Firmware"), Definition.Title + " " + Definition.Version + ".zip");
+            compressedFilename = Path.Combine(Path.GetFullPath("Data/Firmware"), packageName + ".zip");
             Directory.CreateDirectory(Path.GetDirectoryName(compressedFilename)??string.Empty);
 
             if (File.Exists(compressedFilename))

@@ -62,7 +62,7 @@ namespace IotPackages.Services
 
                 // Caps the login call at 10 seconds so a server that never answers cannot hold
                 // authorizationLock for ever and block every other call.
-                var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10.0));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10.0));
                 try
                 {
                     var token = await Post<TokensModel>("api/user/login", req, cts.Token);
@@ -128,8 +128,9 @@ namespace IotPackages.Services
             {
 
 
-                // With no token the header keeps whatever value it already had.
-                if (!string.IsNullOrEmpty(userInfo.Token))
+                // With no token the header keeps whatever value it already had. A token already in
+                // the header is not set again, so requests running meanwhile read an unchanged header.
+                if (!string.IsNullOrEmpty(userInfo.Token) && http.DefaultRequestHeaders.Authorization?.Parameter != userInfo.Token)
                 {
                     http.DefaultRequestHeaders.Authorization = new("Bearer", userInfo.Token);
                 }
@@ -220,7 +221,7 @@ namespace IotPackages.Services
                 // streamed rather than buffered in memory. The caller owns the returned stream and
                 // must dispose it.
                 var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
-                if (!response.IsSuccessStatusCode) return null;
+                if (!response.IsSuccessStatusCode) { response.Dispose(); return null; }
 
                 return await response.Content.ReadAsStreamAsync(ct);
 
@@ -247,9 +248,9 @@ namespace IotPackages.Services
             }
             try
             {
-                // Only the multipart container is disposed here. fileStream itself stays owned by
-                // the caller.
-                using var content = new MultipartFormDataContent();
+                // The multipart container is not disposed here, since that would dispose fileStream,
+                // which stays owned by the caller; the other parts hold only strings.
+                var content = new MultipartFormDataContent();
 
                 content.Add(new StringContent(info.Title), "Title");
                 content.Add(new StringContent(info.Version), "Version");

@@ -77,9 +77,10 @@ public class LocalPackageVersionViewModel : INotifyPropertyChanged
         get => downloadProgress;
         set
         {
-            // Changes of 0.01 or less are ignored and not stored. Starting from 0.50, setting
+            // Changes of 0.01 or less are ignored and not stored, but for a step to 0 or to 100
+            // percent, so a reset or a finished download always lands. Starting from 0.50, setting
             // 0.505 keeps 0.50, but setting 0.52 stores it and notifies.
-            if (Math.Abs(downloadProgress - value) > 0.01)
+            if (Math.Abs(downloadProgress - value) > 0.01 || (value is 0 or 100 && value != downloadProgress))
             {
                 downloadProgress = value;
                 OnPropertyChanged(nameof(DownloadProgress));
