@@ -252,10 +252,10 @@ namespace Selvaria.Logging.Services
 
         private async Task ClearOldFilesAsync()
         {
-            // The folder's macros are expanded as for writing; a folder not yet written is skipped.
-            var folder = ReplaceTokens(Options.FolderPath);
-            if (string.IsNullOrEmpty(Options.FolderPath) || !Directory.Exists(folder))
+            if (string.IsNullOrEmpty(Options.FolderPath))
                 return;
+            // The folder's macros are expanded as for writing.
+            var folder = ReplaceTokens(Options.FolderPath);
             
             await Task.Run(() =>
             {
@@ -265,8 +265,8 @@ namespace Selvaria.Logging.Services
                 var deletedCount = 0;
 
                 // Recursive and matches every *.log file under the folder, not only files this
-                // writer created.
-                foreach (var file in Directory.EnumerateFiles(folder, "*.log", SearchOption.AllDirectories))
+                // writer created. A folder not yet written has nothing to prune.
+                foreach (var file in Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*.log", SearchOption.AllDirectories) : [])
                 {
                     try
                     {
